@@ -1,0 +1,7 @@
+namespace CefSharpShared
+{
+    public interface ITotalProgressOperation
+    {
+        void Increment();
+    }
+}

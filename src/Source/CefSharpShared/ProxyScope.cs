@@ -1,0 +1,8 @@
+namespace CefSharpShared
+{
+    public enum ProxyScope
+    {
+        Browser,
+        Everything
+    }
+}

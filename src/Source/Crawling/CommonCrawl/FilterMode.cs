@@ -1,0 +1,8 @@
+namespace CefSharpShared.Crawling.CommonCrawl
+{
+    public enum FilterMode
+    {
+        Does,
+        DoesNot
+    }
+}

@@ -1,0 +1,9 @@
+namespace CefSharpShared.Crawling.CommonCrawl
+{
+    public enum FilterType
+    {
+        Contain,
+        Equal,
+        Match
+    }
+}

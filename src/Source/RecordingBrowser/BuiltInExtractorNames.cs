@@ -1,0 +1,12 @@
+namespace CefSharpShared
+{
+    public enum BuiltInExtractorNames
+    {
+        HTML,
+        Text,
+        Link,
+        Path,
+        Tag,
+        URL,
+    }
+}

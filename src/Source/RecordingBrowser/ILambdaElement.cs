@@ -1,0 +1,10 @@
+using RecordingBrowser;
+using TreeLanguage.Core.Runtime;
+
+namespace CefSharpShared.States
+{
+    public interface ILambdaElement : ILambdaValue
+    {
+        IState State { get; }
+    }
+}

@@ -1,0 +1,9 @@
+namespace CefSharpShared
+{
+    public enum KindToleranceMode
+    {
+        None,
+        WhenSingle,
+        Always
+    }
+}

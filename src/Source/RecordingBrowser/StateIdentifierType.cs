@@ -1,0 +1,29 @@
+namespace CefSharpShared.States
+{
+    public enum StateIdentifierType
+    {
+        Empty,
+        Current,
+        FullReset,
+        UrlReset,
+        Delay,
+        ClickElement,
+        ClickAt,
+        MouseDownAt,
+        MouseUpAt,
+        MouseMoveAt,
+        Load,
+        RunScript,
+        EnterText,
+        TypeText,
+        PressKey,
+        FocusFrame,
+        ClearAllCookies,
+        Unknown,
+        FindElement,
+        Custom,
+        SetProxy,
+        Child,
+        HandleDownload
+    }
+}

@@ -1,0 +1,37 @@
+using System;
+
+namespace CefSharpShared.States
+{
+    public sealed class TypeTextStateIdentifier : StateIdentifier
+    {
+        private readonly ElementSelector ElementSelector;
+        private readonly string Text;
+
+        public TypeTextStateIdentifier(ElementSelector elementSelector, string text) : base(StateIdentifierType.TypeText)
+        {
+            ElementSelector = elementSelector;
+            Text = text;
+        }
+
+        public bool Equals(TypeTextStateIdentifier other)
+        {
+            return other != null
+                && ElementSelector.Equals(other.ElementSelector)
+                && Text == other.Text;
+        }
+
+        public override bool Equals(object obj) { return Equals(obj as TypeTextStateIdentifier); }
+        public override int GetHashCode()
+        {
+            unchecked
+            {
+                int hash = 17;
+                hash = hash * 23 + Type.GetHashCode();
+                hash = hash * 23 + ElementSelector.GetHashCode();
+                hash = hash * 23 + Text.GetHashCode();
+                return hash;
+            }
+        }
+        public override string ToString() { return $"TypeText '{Text}' at {ElementSelector}"; }
+    }
+}
