@@ -241,7 +241,7 @@ namespace CefSharpShared.States
                     context,
                     action,
                     state,
-                    many: false,
+                    pluralize: false,
                     e);
             }
         }
@@ -271,7 +271,7 @@ namespace CefSharpShared.States
                     context,
                     action,
                     state,
-                    many: true,
+                    pluralize: true,
                     e);
             }
         }

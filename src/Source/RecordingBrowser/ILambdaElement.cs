@@ -1,4 +1,4 @@
-using RecordingBrowser;
+using static CefSharpShared.States.RecordingBrowser;
 using TreeLanguage.Core.Runtime;
 
 namespace CefSharpShared.States
