@@ -24,7 +24,7 @@ namespace CefSharpShared.Crawling.CommonCrawl
             FieldNames[FilterFieldName.Status] = "status";
             FieldNames[FilterFieldName.Timestamp] = "timestamp";
             FieldNames[FilterFieldName.Url] = "url";
-            FieldNames[FilterFieldName.UrlKey] = "UrlKey";
+            FieldNames[FilterFieldName.UrlKey] = "urlkey";
         }
 
         public string Compile()
