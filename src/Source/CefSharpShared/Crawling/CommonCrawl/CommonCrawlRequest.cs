@@ -19,6 +19,8 @@ namespace CefSharpShared.Crawling.CommonCrawl
             new RequestFilter {Mode = FilterMode.Does, Expression = "text/html", FieldName = FilterFieldName.Mime, Type = FilterType.Equal}
         });
 
+        public static string ArchivesInfoURL = "http://index.commoncrawl.org/collinfo.json";
+
         public static readonly Regex ArchivesRegex = new Regex(@"^(?<from>\d{4})-(?<to>\d{4})\?", RegexOptions.Compiled);
 
         public readonly int YearFrom;
@@ -96,7 +98,7 @@ namespace CefSharpShared.Crawling.CommonCrawl
                 var to = read.Item2;
                 var query = ArchivesRegex.Replace(queryString, "");
                 var dates = new HashSet<int>(Enumerable.Range(from, to - from + 1));
-                var archivesResponseJson = await client.GetStringAsync("http://index.commoncrawl.org/collinfo.json");
+                var archivesResponseJson = await client.GetStringAsync(ArchivesInfoURL);
                 var archives = JsonConvert.DeserializeObject<List<CommonCrawlArchive>>(archivesResponseJson).Where(a => dates.Contains(a.Year)).ToList();
                 var progress = progressOperation.AsTotal(archives.Count);
                 var locker = new object();

@@ -10,7 +10,7 @@ namespace CefSharpShared.Crawling.CommonCrawl
     public class CrawlUrlData
     {
         public const string CRAWL_HOST = "page.common";
-        public const string DIRECTORY = "https://commoncrawl.s3.amazonaws.com";
+        public static string DIRECTORY = "https://commoncrawl.s3.amazonaws.com";
 
         [JsonProperty("filename")] public string FileName { get; set; }
         [JsonProperty("offset")] public long Offset { get; set; }
@@ -70,7 +70,7 @@ namespace CefSharpShared.Crawling.CommonCrawl
                 var to = from + Length - 1;
 
                 client.DefaultRequestHeaders.Range = new RangeHeaderValue(from, to);
-                var url = $@"https://commoncrawl.s3.amazonaws.com/{FileName}";
+                var url = $@"{DIRECTORY}/{FileName}";
                 var pageData = await client.GetByteArrayAsync(url);
 
                 return new CommonCrawlPage(pageData);
