@@ -150,7 +150,7 @@ namespace CefSharpShared.Net
 
         private static string GetFullURL(string requestUri, IReadOnlyDictionary<string, string> headers)
         {
-            if (Uri.TryCreate(requestUri, UriKind.Absolute, out var requestUriObj))
+            if (!requestUri.StartsWith("/") && Uri.TryCreate(requestUri, UriKind.Absolute, out var requestUriObj))
             {
                 return requestUriObj.ToString();
             }
