@@ -36,10 +36,10 @@ namespace CefSharpShared.Hosts
         private readonly List<Dictionary<string, string>> Index = new List<Dictionary<string, string>>();
         private readonly List<Dictionary<string, string>> Archives = new List<Dictionary<string, string>>();
 
-        /// The address of the archive list, for CommonCrawlRequest.ArchivesInfoURL.
+        // The address of the archive list, for CommonCrawlRequest.ArchivesInfoURL.
         public string ArchivesInfoURL => this.Address + "collinfo.json";
 
-        /// The address of the data store, for CrawlUrlData.DIRECTORY.
+        // The address of the data store, for CrawlUrlData.DIRECTORY.
         public string Directory => this.Address.TrimEnd('/');
 
         public string Address { get; }
@@ -115,7 +115,7 @@ namespace CefSharpShared.Hosts
             this.Files[fileName] = file.ToArray();
         }
 
-        /// The canonical form (SURT) under which the index keys a URL: "com,example)/path".
+        // The canonical form (SURT) under which the index keys a URL: "com,example)/path".
         private static string UrlKey(string url)
         {
             var uri = new Uri(url.Contains("://") ? url : "http://" + url);

@@ -54,7 +54,7 @@ namespace CefSharpShared.Hosts
         public bool IsOffscreen { get; private set; }
         public InitCefSettings InitSettings { get; private set; }
 
-        /// What the browser was asked to do, one line each.
+        // What the browser was asked to do, one line each.
         public IReadOnlyList<string> Log
         {
             get
@@ -290,7 +290,7 @@ namespace CefSharpShared.Hosts
 
         public ICountable<UrlPattern> GetBlockList() => this.BlockList;
 
-        /// The stand-in has no renderer: the screenshot is a blank page.
+        // The stand-in has no renderer: the screenshot is a blank page.
         public IBitmapContainer ScreenshotOrNull(TimeSpan timeout) => new BitmapContainer(new Bitmap(64, 48));
 
         public string SaveScreenshot(string fileName, TimeSpan timeout) => throw new NotSupportedException();

@@ -51,7 +51,7 @@ namespace TreeLanguage.Utils
 {
     public static class FileUtils
     {
-        /// Creates the first file that does not exist yet among path, "name (2).ext", "name (3).ext", … and returns its name.
+        // Creates the first file that does not exist yet among path, "name (2).ext", "name (3).ext", … and returns its name.
         public static string CreateNextAvailableFile(string path)
         {
             var directory = Path.GetDirectoryName(path);

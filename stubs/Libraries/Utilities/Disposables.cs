@@ -85,7 +85,7 @@ namespace Utilities
 
     public static class TaskExtensions
     {
-        /// Lets the task run on its own; its error is observed so that it is not raised as unobserved.
+        // Lets the task run on its own; its error is observed so that it is not raised as unobserved.
         public static void Forget(this Task task)
         {
             task.ContinueWith(t => _ = t.Exception, TaskContinuationOptions.OnlyOnFaulted);

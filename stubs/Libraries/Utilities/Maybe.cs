@@ -57,7 +57,7 @@ namespace Utilities
 
     public interface IErrorMonad<out T>
     {
-        /// Throws the held error, if any.
+        // Throws the held error, if any.
         T Value { get; }
 
         Exception Error { get; }

@@ -90,7 +90,7 @@ namespace Utilities
 
     public static class PropertySource
     {
-        /// A source computed from others: its value is read through, and its subscription subscribes to them.
+        // A source computed from others: its value is read through, and its subscription subscribes to them.
         private sealed class DerivedSource<T> : IPropertySource<T>
         {
             private readonly Func<T> Read;
@@ -165,7 +165,7 @@ namespace Utilities
             return new DerivedSource<TResult>(read, observer =>
             {
                 var subscribed = false;
-                Action<object> changed = _ =>
+                Action changed = () =>
                 {
                     if (subscribed)
                     {
@@ -175,10 +175,10 @@ namespace Utilities
 
                 var subscriptions = new DisposableSet();
                 subscriptions.AddRange(
-                    first.Subscribe(v => changed(v)),
-                    second.Subscribe(v => changed(v)),
-                    third.Subscribe(v => changed(v)),
-                    fourth.Subscribe(v => changed(v)));
+                    first.Subscribe(_ => changed()),
+                    second.Subscribe(_ => changed()),
+                    third.Subscribe(_ => changed()),
+                    fourth.Subscribe(_ => changed()));
                 subscribed = true;
                 observer(read());
 

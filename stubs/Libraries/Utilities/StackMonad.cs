@@ -9,7 +9,7 @@ namespace Utilities
     {
     }
 
-    /// What a running action is given: the object handed to StackMonad.Run.
+    // What a running action is given: the object handed to StackMonad.Run.
     public sealed class StackContext
     {
         public object UserContext { get; }
@@ -42,7 +42,7 @@ namespace Utilities
             }
         }
 
-        /// Thrown through the run when an action ends with no value.
+        // Thrown through the run when an action ends with no value.
         private sealed class EmptyException : Exception
         {
         }

@@ -21,7 +21,7 @@ namespace Utilities
             this.Action = action;
         }
 
-        /// Runs the action now and, when interval is above 0, again that many milliseconds after each run.
+        // Runs the action now and, when interval is above 0, again that many milliseconds after each run.
         public void Restart(int interval)
         {
             lock (this.Key)
