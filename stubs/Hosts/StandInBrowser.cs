@@ -117,12 +117,7 @@ namespace CefSharpShared.Hosts
 
         public async Task Reset()
         {
-            await this.Record("Reset");
-            lock (this.Key)
-            {
-                this.Cookies.Clear();
-            }
-
+            await this.DropCookies("Reset");
             this.Navigate("about:blank");
         }
 
@@ -246,25 +241,19 @@ namespace CefSharpShared.Hosts
                 .ToList();
         }
 
-        public Task ClearCookies()
+        private Task DropCookies(string action)
         {
             lock (this.Key)
             {
                 this.Cookies.Clear();
             }
 
-            return this.Record("ClearCookies");
+            return this.Record(action);
         }
 
-        public Task ClearAllCookies()
-        {
-            lock (this.Key)
-            {
-                this.Cookies.Clear();
-            }
+        public Task ClearCookies() => this.DropCookies("ClearCookies");
 
-            return this.Record("ClearAllCookies");
-        }
+        public Task ClearAllCookies() => this.DropCookies("ClearAllCookies");
 
         public Task<bool> GetFrozen() => Task.FromResult(this.Frozen);
 
