@@ -28,7 +28,7 @@ namespace CefSharpShared.Tests
                 new RequestFilter(FilterFieldName.Url, FilterMode.DoesNot, FilterType.Match, "fo+"),
                 new RequestFilter(FilterFieldName.Status, FilterMode.Does, FilterType.Equal, "200"),
                 new RequestFilter(FilterFieldName.Mime, FilterMode.Does, FilterType.Contain, "html"),
-                new RequestFilter(FilterFieldName.UrlKey, FilterMode.DoesNot, FilterType.Contain, "example"),
+                new RequestFilter(FilterFieldName.UrlKey, FilterMode.DoesNot, FilterType.Contain, "com,example)/"),
             });
 
             var query = request.GenerateQueryString();
@@ -36,7 +36,7 @@ namespace CefSharpShared.Tests
 
             Assert.Equal(
                 "2017-2019?url=example.com%2Fa%20b&limit=5&from=20180304000000&to=20190506235959"
-                + "&filter=!~url:fo%2B&filter==status:200&filter=mime:html&filter=!urlkey:example",
+                + "&filter=!~url:fo%2B&filter==status:200&filter=mime:html&filter=!urlkey:com%2Cexample%29%2F",
                 query);
             Assert.Equal(new DateTime(2018, 3, 4), read.FromDate);
             Assert.Equal(new DateTime(2019, 5, 6, 23, 59, 59), read.ToDate);

@@ -183,7 +183,7 @@ namespace CefSharpShared.Crawling.CommonCrawl
             var filters = new List<RequestFilter>();
 
             if (queryParams["filter"] != null)
-                foreach (var value in queryParams["filter"].Split(','))
+                foreach (var value in queryParams.GetValues("filter"))
                     filters.Add(RequestFilter.Parse(value));
 
             return new CommonCrawlRequest(years.Item1, years.Item2, url, limit, fromDate, toDate, filters);
