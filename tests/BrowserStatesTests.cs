@@ -89,6 +89,8 @@ namespace CefSharpShared.Tests
             var parent = LinkedList.Unit<StateIdentifier>(new CustomStateIdentifier("signed in"));
             StackMonad.Run(state.ThenSetParent(parent, recorder, Ct), this.Ctx);
             Assert.True(recorder.ImplementsState(parent));
+            Assert.False(state.IsReset());
+            Assert.True(StackMonad.Run(state.ThenSetParent(States.States.ResetIdentity, recorder, Ct), this.Ctx).Value.IsReset());
         }
 
         [Fact]

@@ -25,6 +25,7 @@ namespace CefSharpShared.Tests
             Assert.NotEqual<StateIdentifier>(click, new FindElementStateIdentifier(Selector("#go")));
             Assert.NotEqual<StateIdentifier>(new MouseDownAtStateIdentifier(1, 2, MouseButtonType.Left), new MouseUpAtStateIdentifier(1, 2, MouseButtonType.Left));
             Assert.Equal(new TypeTextStateIdentifier(Selector("i"), "a"), new TypeTextStateIdentifier(Selector("i"), "a"));
+            Assert.Equal(new HandleDownloadStateIdentifier(null, "s", "f"), new HandleDownloadStateIdentifier(null, "s", "f"));
             Assert.Equal("Click: #go[0]", click.ToString());
             Assert.Equal("MouseDownAt (Right): 1, 2", new MouseDownAtStateIdentifier(1, 2, MouseButtonType.Right).ToString());
         }

@@ -18,7 +18,7 @@ namespace CefSharpShared.States
         public bool Equals(HandleDownloadStateIdentifier other)
         {
             return other != null
-                && Selector.Equals(other.Selector)
+                && Equals(Selector, other.Selector)
                 && Script == other.Script
                 && FileName == other.FileName;
         }

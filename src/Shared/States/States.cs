@@ -42,7 +42,7 @@ namespace CefSharpShared.States
 
         public static bool IsReset(this IState state)
         {
-            return ResetIdentity.Implements(state.Identity);
+            return state.Identity.Implements(ResetIdentity);
         }
 
         public static string Stringify(this ILinkedList<StateIdentifier> identity)
@@ -113,7 +113,7 @@ namespace CefSharpShared.States
         public static IStackAction<State> Load(RecordingBrowser recorder, CancellationToken ct, string url)
         {
             return Create(
-                new UrlResetStateIdentifier(url),
+                new LoadStateIdentifier(url),
                 recorder,
                 ct,
                 /* useProxy */ true,

@@ -35,7 +35,7 @@ namespace CefSharpShared.Utils
             {
                 // Look for new parameters (-,/ or --) and a
                 // possible enclosed value (=,:)
-                Parts = Spliter.Split(Txt, 3);
+                Parts = Txt.StartsWith("-") || Txt.StartsWith("/") ? Spliter.Split(Txt, 3) : new[] { Txt };
 
                 switch (Parts.Length)
                 {

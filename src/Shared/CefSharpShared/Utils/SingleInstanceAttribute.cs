@@ -16,7 +16,15 @@ namespace CefSharpShared.Utils
         public SingleGlobalInstance(string mutexId, int timeOut)
         {
             InitMutex(mutexId);
-            Wait(timeOut);
+            try
+            {
+                Wait(timeOut);
+            }
+            catch
+            {
+                _mutex.Dispose();
+                throw;
+            }
         }
 
         public SingleGlobalInstance(int timeOut)

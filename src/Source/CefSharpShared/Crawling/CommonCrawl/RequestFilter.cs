@@ -65,7 +65,7 @@ namespace CefSharpShared.Crawling.CommonCrawl
                     throw new ArgumentException("Invalid value.");
                 var fieldName = otherPart.Substring(0, colonIndex).Trim();
                 var expression = Uri.UnescapeDataString(otherPart.Substring(colonIndex+1));
-                var fieldNameRecord = FieldNames.FirstOrDefault(f => f.Value == fieldName);
+                var fieldNameRecord = FieldNames.First(f => f.Value == fieldName);
 
                 return new RequestFilter(fieldNameRecord.Key, mode, type, expression);
             }
