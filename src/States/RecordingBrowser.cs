@@ -153,7 +153,7 @@ namespace CefSharpShared.States
                                         try
                                         {
                                             // Perform the action
-                                            recorder.StateResult = Action(recorder.dd, cancellationToken).Result;
+                                            recorder.StateResult = Action(recorder.Browser, cancellationToken).Result;
                                         }
                                         catch (Exception ex)
                                         {
@@ -227,12 +227,12 @@ namespace CefSharpShared.States
 
         public ILinkedList<StateIdentifier> StateIdentity { get; set; } = States.ResetIdentity;
 
-        protected readonly IScrapingBrowser dd;
+        protected readonly IScrapingBrowser Browser;
 
         public RecordingBrowser ParentBrowser { get; set; }
         public AutoResetEvent ChangesWaitHandle { get; set; }
 
-        public IReadOnlyBrowser ReadOnlyBrowser { get { return dd; } }
+        public IReadOnlyBrowser ReadOnlyBrowser { get { return Browser; } }
 
         public object StateResult { get; private set; }
         public StateRuntimeSettings RuntimeSettings { get; private set; }
@@ -255,7 +255,7 @@ namespace CefSharpShared.States
         {
             this.IsMain = isMain;
             this.Proxy = new ProxyServer("", 0);
-            this.dd = uninitializedScrapingBrowser;
+            this.Browser = uninitializedScrapingBrowser;
             this.CreateActionElement = createActionElement;
         }
 
@@ -264,7 +264,7 @@ namespace CefSharpShared.States
             if (IsMain)
                 return;
 
-            await dd.Reset();
+            await Browser.Reset();
         }
 
         public async Task EnableRecording(StateRuntimeSettings retrySettings)
@@ -277,9 +277,9 @@ namespace CefSharpShared.States
             RuntimeSettings = retrySettings;
 
             if (IsMain)
-                await dd.SetFrozen(true);
+                await Browser.SetFrozen(true);
 
-            await dd.SetRuntimeSettings(new BrowserRuntimeSettings()
+            await Browser.SetRuntimeSettings(new BrowserRuntimeSettings()
             {
                 LoggingInfo = new LoggingInfo()
                 {
@@ -298,9 +298,9 @@ namespace CefSharpShared.States
             ProxyRecorder = null;
 
             if (IsMain)
-                await dd.SetFrozen(false);
+                await Browser.SetFrozen(false);
 
-            await dd.SetRuntimeSettings(new BrowserRuntimeSettings()
+            await Browser.SetRuntimeSettings(new BrowserRuntimeSettings()
             {
                 LoggingInfo = new LoggingInfo()
                 {
@@ -326,7 +326,7 @@ namespace CefSharpShared.States
 
                 var canceller = cancellationToken.Register(() =>
                 {
-                    dd.StopLoading().Forget();
+                    Browser.StopLoading().Forget();
                 });
 
                 return StackMonad.Finally(
@@ -341,7 +341,7 @@ namespace CefSharpShared.States
 
     public class FullRecordingBrowser : RecordingBrowser
     {
-        public IScrapingBrowser ScrapingBrowser { get { return dd; } }
+        public IScrapingBrowser ScrapingBrowser { get { return Browser; } }
 
         protected FullRecordingBrowser(bool isMain, IScrapingBrowser uninitializedScrapingBrowser, Func<IState, ILambdaElement> createElement)
             : base(isMain, uninitializedScrapingBrowser, createElement)
