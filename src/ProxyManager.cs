@@ -73,13 +73,13 @@ namespace CefSharpShared
             Timer = new TaskTimer(
                 async () =>
                 {
-                    var projectSettings = ProxyData;
+                    var proxyData = ProxyData;
 
-                    if (projectSettings != null && projectSettings.Enabled && projectSettings.Proxies != null && projectSettings.Proxies.Count > 0)
+                    if (proxyData != null && proxyData.Enabled && proxyData.Proxies != null && proxyData.Proxies.Count > 0)
                     {
-                        var proxy = Index.GetItem(projectSettings.Proxies);
+                        var proxy = Index.GetItem(proxyData.Proxies);
 
-                        Exception ex = await proxy.TestProxy(projectSettings.TestURL, projectSettings.TestTimeout);
+                        Exception ex = await proxy.TestProxy(proxyData.TestURL, proxyData.TestTimeout);
 
                         Index.Advance();
 

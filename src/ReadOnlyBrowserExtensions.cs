@@ -27,7 +27,7 @@ namespace CefSharpShared
 
         public static string PassElement(IndexedSelector selector, string functionBody, string elementName = "element")
         {
-            return $"(function({elementName}){{{functionBody}}})(window.___findElement({(selector)}))";
+            return $"(function({elementName}){{{functionBody}}})(window.___findElement({selector}))";
         }
 
         private static async Task<object> PassElement(this IReadOnlyBrowser browser, long frame, IndexedSelector selector, string functionBody)
@@ -85,9 +85,7 @@ namespace CefSharpShared
 
             var resultString = result.Result as string;
 
-            var list = JsonConvert.DeserializeObject<List<Dictionary<string, string>>>(resultString);
-
-            return list;
+            return JsonConvert.DeserializeObject<List<Dictionary<string, string>>>(resultString);
         }
 
         public static async Task<string> AddSelectionToKind(this IReadOnlyBrowser browser, long frame, string kindJson, bool flexibleSelection)

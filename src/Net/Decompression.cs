@@ -9,7 +9,7 @@ namespace CefSharpShared.Net
         private static byte[] Decompress(Stream streamInput, Func<Stream, CompressionMode, Stream> createStream)
         {
             var streamInputMemory = new MemoryStream();
-            var back = 0;
+            var length = 0;
             var buffer = new byte[4 * 1024];
 
             using(var result = createStream(streamInput, CompressionMode.Decompress))
@@ -18,11 +18,11 @@ namespace CefSharpShared.Net
                 while ((n = result.Read(buffer, 0, buffer.Length)) != 0)
                 {
                     streamInputMemory.Write(buffer, 0, n);
-                    back += n;
+                    length += n;
                 }
             }
 
-            byte[] res = new byte[back];
+            byte[] res = new byte[length];
             streamInputMemory.Position = 0;
             streamInputMemory.Read(res, 0, res.Length);
 
@@ -31,14 +31,12 @@ namespace CefSharpShared.Net
 
         public static byte[] DecompressDeflate(Stream streamInput)
         {
-            Func<Stream, CompressionMode, Stream> createStream = (stream, mode) => { return new DeflateStream(stream, mode); };
-            return Decompress(streamInput, createStream);
+            return Decompress(streamInput, (stream, mode) => new DeflateStream(stream, mode));
         }
 
         public static byte[] DecompressGZip(Stream streamInput)
         {
-            Func<Stream, CompressionMode, Stream> createStream = (stream, mode) => { return new GZipStream(stream, mode); };
-            return Decompress(streamInput, createStream);
+            return Decompress(streamInput, (stream, mode) => new GZipStream(stream, mode));
         }
     }
 }

@@ -136,11 +136,11 @@ namespace CefSharpShared.Net
         {
             if (body != null && body.Length > 0)
             {
-                using (Stream streamStream = httpWebRequest.GetRequestStream())
+                using (Stream requestStream = httpWebRequest.GetRequestStream())
                 {
                     foreach (byte b in body)
                     {
-                        streamStream.WriteByte(b);
+                        requestStream.WriteByte(b);
                     }
                 }
             }
@@ -223,18 +223,17 @@ namespace CefSharpShared.Net
                     contentEncoding = contentEncoding.Trim().ToLowerInvariant();
                     if (contentEncoding == "gzip")
                     {
-                        return CefSharpShared.Net.Decompression.DecompressGZip(stream);
+                        return Decompression.DecompressGZip(stream);
                     }
                     if (contentEncoding == "deflate")
                     {
-                        return CefSharpShared.Net.Decompression.DecompressDeflate(stream);
+                        return Decompression.DecompressDeflate(stream);
                     }
                 }
                 using (MemoryStream memStream = new MemoryStream())
                 {
                     stream.CopyTo(memStream);
-                    byte[] bytes = memStream.ToArray();
-                    return bytes;
+                    return memStream.ToArray();
                 }
             }
         }

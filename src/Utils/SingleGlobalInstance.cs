@@ -39,8 +39,7 @@ namespace CefSharpShared.Utils
 
         private void InitMutex(string mutexId)
         {
-            string mutexIdentifier = mutexId;
-            _mutex = new Mutex(false, mutexIdentifier);
+            _mutex = new Mutex(false, mutexId);
             var allowEveryoneRule = new MutexAccessRule(new SecurityIdentifier(WellKnownSidType.WorldSid, null),
                                                         MutexRights.FullControl,
                                                         AccessControlType.Allow);

@@ -35,20 +35,20 @@ namespace CefSharpShared.Utils
 
                 var schemePattern = Pattern.Substring(0, schemeIndex);
 
-                var temp = Pattern.Substring(schemeIndex + 3);
+                var hostAndPath = Pattern.Substring(schemeIndex + 3);
 
-                var pathIndex = temp.IndexOf("/");
+                var pathIndex = hostAndPath.IndexOf("/");
 
                 if (pathIndex < 0)
                 {
-                    temp += "/";
+                    hostAndPath += "/";
 
-                    pathIndex = temp.IndexOf("/");
+                    pathIndex = hostAndPath.IndexOf("/");
                 }
 
-                var hostPattern = temp.Substring(0, pathIndex);
+                var hostPattern = hostAndPath.Substring(0, pathIndex);
 
-                var pathPattern = temp.Substring(pathIndex);
+                var pathPattern = hostAndPath.Substring(pathIndex);
 
                 string schemeRegexText = MakeSchemePattern(schemePattern);
 

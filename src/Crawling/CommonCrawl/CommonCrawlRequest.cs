@@ -93,9 +93,7 @@ namespace CefSharpShared.Crawling.CommonCrawl
         {
             using (var client = new HttpClient())
             {
-                var read = ReadYears(queryString);
-                var from = read.Item1;
-                var to = read.Item2;
+                var (from, to) = ReadYears(queryString);
                 var query = ArchivesRegex.Replace(queryString, "");
                 var dates = new HashSet<int>(Enumerable.Range(from, to - from + 1));
                 var archivesResponseJson = await client.GetStringAsync(ArchivesInfoURL);

@@ -5,7 +5,7 @@ namespace CefSharpShared.Crawling.CommonCrawl
 {
     public class HttpStatusLine
     {
-        private static readonly Regex StatusReges = new Regex(@"(?<protocol>[^ ]+) (?<code>\d+) (?<text>.+)", RegexOptions.Compiled);
+        private static readonly Regex StatusRegex = new Regex(@"(?<protocol>[^ ]+) (?<code>\d+) (?<text>.+)", RegexOptions.Compiled);
         public readonly string Protocol;
         public readonly int StatusCode;
         public readonly string StatusText;
@@ -20,7 +20,7 @@ namespace CefSharpShared.Crawling.CommonCrawl
 
         public static bool TryParse(string line, out HttpStatusLine result)
         {
-            var match = StatusReges.Match(line);
+            var match = StatusRegex.Match(line);
             if (match.Success)
             {
                 result = new HttpStatusLine(match.Groups["protocol"].Value, int.Parse(match.Groups["code"].Value), match.Groups["text"].Value);

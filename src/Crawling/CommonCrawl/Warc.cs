@@ -28,15 +28,15 @@ namespace CefSharpShared.Crawling.CommonCrawl
             return (first, rest);
         }
 
-        private static (string, string) ReadToSpaces(string input)
+        private static (string, string) ReadToBlankLine(string input)
         {
             return ReadTo(input, "\r\n\r\n");
         }
 
         private static Warc ParseWarc(string text)
         {
-            var res0 = ReadToSpaces(text);
-            var res1 = ReadToSpaces(res0.Item2);
+            var res0 = ReadToBlankLine(text);
+            var res1 = ReadToBlankLine(res0.Item2);
             var warcHeaders = res0.Item1;
             var httpHeaders = res1.Item1;
             var content = res1.Item2;
@@ -61,7 +61,7 @@ namespace CefSharpShared.Crawling.CommonCrawl
             warcHeadersSb.Append("Content-Type: " + parts[3] + "\r\n");
             warcHeadersSb.Append("Content-Length: " + parts[4]);
 
-            var res1 = ReadToSpaces(res0.Item2);
+            var res1 = ReadToBlankLine(res0.Item2);
             var warcHeaders = warcHeadersSb.ToString();
             var httpHeaders = res1.Item1;
             var content = res1.Item2;
